@@ -1,0 +1,15 @@
+// Stand-in for the component maker's licence component. Nothing registers a licence key here,
+// so it always refuses: it renders the one line that says so.
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+
+namespace Syncfusion.EJ2.Blazor.Internal
+{
+    public class SyncfusionLicense : ComponentBase
+    {
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
+        {
+            builder.AddContent(0, "No licence key is registered.");
+        }
+    }
+}

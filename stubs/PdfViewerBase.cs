@@ -1,0 +1,23 @@
+// Stand-in for the component maker's base of the viewer component: its parameters, the browser's
+// JS runtime and the name space that every answer carries.
+using Microsoft.AspNetCore.Components;
+using Microsoft.JSInterop;
+
+namespace Syncfusion.EJ2.Blazor.PdfViewer
+{
+    public class PdfViewerBase : ComponentBase
+    {
+        [Parameter]
+        public string ID { get; set; }
+
+        [Parameter]
+        public RenderFragment ChildContent { get; set; }
+
+        [Inject]
+        protected IJSRuntime jsRuntime { get; set; }
+
+        protected string nameSpace = "PdfViewer";
+
+        protected virtual string jsProperty { get; set; }
+    }
+}
