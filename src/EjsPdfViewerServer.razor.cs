@@ -18,16 +18,16 @@ namespace Syncfusion.EJ2.Blazor.PdfViewerServer
 {
     public static class JSInterop
     {
-        public static ValueTask<T> InvokeJS<T>(IJSRuntime jsRuntime, string id, string nameSpace, object jsonObject, string action)
+        public static async ValueTask<T> InvokeJS<T>(IJSRuntime jsRuntime, string id, string nameSpace, object jsonObject, string action)
         {
             try
             {
-                return jsRuntime.InvokeAsync<T>("ejsInterop.ioSuccessHandler", id, nameSpace, action, jsonObject);
+                return await jsRuntime.InvokeAsync<T>("ejsInterop.ioSuccessHandler", id, nameSpace, action, jsonObject);
             }
             catch (Exception e)
             {
                 string message = nameSpace + " - #" + id + " - Method methodcall had internal server error \n";
-                return LogError<T>(jsRuntime, e, message);
+                return await LogError<T>(jsRuntime, e, message);
             }
         }
 
@@ -144,7 +144,7 @@ namespace Syncfusion.EJ2.Blazor.PdfViewerServer
                 if (isFileName)
                 {
                     string documentPath = jsonObject["document"];
-                    if (!(string.IsNullOrEmpty(documentPath)) && System.IO.File.Exists(documentPath))
+                    if (!(string.IsNullOrEmpty(documentPath)) && Path.GetFullPath(documentPath).StartsWith(Path.GetFullPath("./"), StringComparison.Ordinal) && System.IO.File.Exists(documentPath))
                     {
                         byte[] bytes = System.IO.File.ReadAllBytes(documentPath);
                         stream = new MemoryStream(bytes);
@@ -204,7 +204,7 @@ namespace Syncfusion.EJ2.Blazor.PdfViewerServer
             if (jsonObject != null && jsonObject.ContainsKey("fileName"))
             {
                 var fileName = jsonObject["fileName"];
-                if (!(string.IsNullOrEmpty(fileName)) && System.IO.File.Exists(fileName))
+                if (!(string.IsNullOrEmpty(fileName)) && Path.GetFullPath(fileName).StartsWith(Path.GetFullPath("./"), StringComparison.Ordinal) && System.IO.File.Exists(fileName))
                 {
                     string bytes = System.IO.File.ReadAllText(fileName);
                     annotationData = bytes;

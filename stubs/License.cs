@@ -1,5 +1,4 @@
-// Stand-in for the component maker's licence component. Nothing registers a licence key here,
-// so it always refuses: it renders the one line that says so.
+// Stand-in for the component maker's licence component: no key is registered, so it always refuses.
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 

@@ -1,6 +1,6 @@
 // Stand-in for the component maker's document renderer: PdfPig reads the pages, text, outline,
-// annotations and form fields, and PDFtoImage draws pages as PNG. Request keys: documentId (the cache
-// key), pageNumber (from 1), formFields (a JSON object of field name to value, as ExportFormFields gives).
+// annotations and form fields, and PDFtoImage draws pages as PNG. formFields is a JSON object
+// of field name to value, as ExportFormFields gives.
 using System;
 using System.Collections.Generic;
 using System.IO;

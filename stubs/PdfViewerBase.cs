@@ -1,5 +1,4 @@
-// Stand-in for the component maker's base of the viewer component: its parameters, the browser's
-// JS runtime and the name space that every answer carries.
+// Stand-in for the component maker's base of the viewer component: the members that the viewer uses.
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 

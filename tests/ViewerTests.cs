@@ -41,6 +41,11 @@ namespace PdfViewerServer.Tests
             return Ask(pairs)[3];
         }
 
+        private string Status(params string[] pairs)
+        {
+            return ((Dictionary<string, string>)Answer(pairs))["StatusText"];
+        }
+
         private JToken Json(params string[] pairs)
         {
             return JToken.Parse((string)Answer(pairs));
@@ -68,7 +73,8 @@ namespace PdfViewerServer.Tests
             string info = "{\"pageCount\":2,\"pageSizes\":[{\"width\":612.0,\"height\":792.0},{\"width\":300.0,\"height\":400.0}]}";
             Assert.Equal(info, Answer("action", "Load", "document", sample, "isFileName", "true"));
             Assert.Equal(info, Answer("action", "VirtualLoad", "document", sample, "isFileName", "true"));
-            Assert.Equal("File Does not Exist", ((Dictionary<string, string>)Answer("action", "Load", "document", "missing.pdf", "isFileName", "true"))["StatusText"]);
+            Assert.Equal("File Does not Exist", Status("action", "Load", "document", "missing.pdf", "isFileName", "true"));
+            Assert.Equal("File Does not Exist", Status("action", "Load", "document", "../../../sample.pdf", "isFileName", "true"));
         }
 
         [Fact]
@@ -118,10 +124,11 @@ namespace PdfViewerServer.Tests
         {
             string exported = (string)Answer("action", "ExportAnnotations");
             Assert.Equal(new[] { "Text", "Widget" }, JToken.Parse(exported).Select(annotation => (string)annotation["type"]));
-            string file = Path.GetTempFileName();
+            string file = "annotations.json";
             File.WriteAllText(file, exported);
             Assert.Equal(exported, Answer("action", "ImportAnnotations", "fileName", file));
-            Assert.Equal("File Does not Exist", ((Dictionary<string, string>)Answer("action", "ImportAnnotations", "fileName", "missing.json"))["StatusText"]);
+            Assert.Equal("File Does not Exist", Status("action", "ImportAnnotations", "fileName", "missing.json"));
+            Assert.Equal("File Does not Exist", Status("action", "ImportAnnotations", "fileName", "../../../sample.pdf"));
         }
 
         [Fact]
@@ -161,7 +168,7 @@ namespace PdfViewerServer.Tests
         {
             JSInterop.Mode = JSRuntimeMode.Strict;
             JSInterop.Setup<object>("ejsInterop.throwError");
-            viewer.Instance.GetPDFInfo(new Dictionary<string, object> { { "action", "Unload" }, { "documentId", "doc1" } });
+            Ask("action", "Unload");
             var error = (ErrorMessage)JSInterop.Invocations["ejsInterop.throwError"].Last().Arguments[0];
             Assert.StartsWith("PdfViewer - #pdfviewer - Method methodcall had internal server error \n", error.Message);
 
