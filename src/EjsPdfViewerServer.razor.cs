@@ -206,8 +206,7 @@ namespace Syncfusion.EJ2.Blazor.PdfViewerServer
                 var fileName = jsonObject["fileName"];
                 if (!(string.IsNullOrEmpty(fileName)) && Path.GetFullPath(fileName).StartsWith(Path.GetFullPath("./"), StringComparison.Ordinal) && System.IO.File.Exists(fileName))
                 {
-                    string bytes = System.IO.File.ReadAllText(fileName);
-                    annotationData = bytes;
+                    annotationData = System.IO.File.ReadAllText(fileName);
                 }
                 else
                 {
