@@ -144,7 +144,7 @@ namespace Syncfusion.EJ2.Blazor.PdfViewerServer
                 if (isFileName)
                 {
                     string documentPath = jsonObject["document"];
-                    if (!(string.IsNullOrEmpty(documentPath)) && Path.GetFullPath(documentPath).StartsWith(Path.GetFullPath("./"), StringComparison.Ordinal) && System.IO.File.Exists(documentPath))
+                    if (!(string.IsNullOrEmpty(documentPath)) && IsInAppFolder(documentPath) && System.IO.File.Exists(documentPath))
                     {
                         byte[] bytes = System.IO.File.ReadAllBytes(documentPath);
                         stream = new MemoryStream(bytes);
@@ -161,6 +161,10 @@ namespace Syncfusion.EJ2.Blazor.PdfViewerServer
                 }
             }
             return (JsonConvert.SerializeObject(pdfviewer.Load(stream, jsonObject)));
+        }
+        private static bool IsInAppFolder(string path)
+        {
+            return Path.GetFullPath(path).StartsWith(Path.GetFullPath("./"), StringComparison.Ordinal);
         }
         public void Unload(Dictionary<string,string> jsonObject)
         {
@@ -204,7 +208,7 @@ namespace Syncfusion.EJ2.Blazor.PdfViewerServer
             if (jsonObject != null && jsonObject.ContainsKey("fileName"))
             {
                 var fileName = jsonObject["fileName"];
-                if (!(string.IsNullOrEmpty(fileName)) && Path.GetFullPath(fileName).StartsWith(Path.GetFullPath("./"), StringComparison.Ordinal) && System.IO.File.Exists(fileName))
+                if (!(string.IsNullOrEmpty(fileName)) && IsInAppFolder(fileName) && System.IO.File.Exists(fileName))
                 {
                     annotationData = System.IO.File.ReadAllText(fileName);
                 }

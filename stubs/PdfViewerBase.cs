@@ -1,4 +1,4 @@
-// Stand-in for the component maker's base of the viewer component: the members that the viewer uses.
+// Stand-in for the component maker's base of the viewer component.
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 
